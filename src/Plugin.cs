@@ -183,7 +183,7 @@ namespace RestConfiguration {
                 nextHello=Time.realtimeSinceStartup+2f;
                 // Hello is message 0 with the protocol number; it repeats every 2 s until settings
                 // are received.
-                var package=new ZPackage();package.Write(0);package.Write(1);Send(serverRpc,package);
+                var package=new ZPackage();package.Write(0);package.Write(Protocol);Send(serverRpc,package);
             }
             // A client that gets no valid settings within GraceSeconds of connecting leaves, so it
             // never plays with rules differing from the server.
