@@ -193,7 +193,7 @@ namespace RestConfiguration {
             }
         }
 
-        static void Send(ZRpc rpc,ZPackage package){rpc.Invoke(RpcName,new object[]{package});}
+        static void Send(ZRpc rpc,ZPackage package){rpc.Invoke(RpcName,package);}
 
         void SendSettings(ZRpc rpc){
             var p=new ZPackage();
